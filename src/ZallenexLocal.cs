@@ -338,10 +338,8 @@ internal sealed class ToolBridge : IDisposable
     /// </summary>
     private string Status()
     {
-        bool lockTaken = false;
-        try
+        lock (gate)
         {
-            Monitor.Enter(gate, ref lockTaken);
             var progress = "null";
             var loaded = "0";
             var total = "0";
@@ -379,7 +377,6 @@ internal sealed class ToolBridge : IDisposable
                     progress != "null" ? "downloading" : "components")
                 + "\",\"loaded\":" + loaded + ",\"total\":" + total + "}}";
         }
-        finally { if (lockTaken) Monitor.Exit(gate); }
     }
 
     /// <summary>
@@ -388,15 +385,12 @@ internal sealed class ToolBridge : IDisposable
     /// </summary>
     private void Begin(bool prepare)
     {
-        bool lockTaken = false;
-        try
+        lock (gate)
         {
-            Monitor.Enter(gate, ref lockTaken);
             if (closed || phase == "preparing" || phase == "switching") return;
             phase = "preparing";
             Task.Run(() => Launch(prepare));
         }
-        finally { if (lockTaken) Monitor.Exit(gate); }
     }
 
     /// <summary>
@@ -510,10 +504,8 @@ internal sealed class ToolBridge : IDisposable
 
     public void Dispose()
     {
-        bool lockTaken = false;
-        try
+        lock (gate)
         {
-            Monitor.Enter(gate, ref lockTaken);
             // Setting closed stops later rebinding, Begin and the remaining Launch steps. Stopping
             // the listener ends its Accept loop. A script that is already running is not stopped
             // here.
@@ -521,7 +513,6 @@ internal sealed class ToolBridge : IDisposable
             if (listener != null) listener.Stop();
             listener = null;
         }
-        finally { if (lockTaken) Monitor.Exit(gate); }
     }
 }
 
