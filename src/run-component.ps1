@@ -6,7 +6,6 @@
 param([Parameter(Mandatory)][string]$Tool, [Parameter(Mandatory)][string]$Action)
 $ErrorActionPreference = 'Stop'
 trap { [Console]::Error.WriteLine($_.Exception.Message); exit 1 }
-function Fail([string]$message) { [Console]::Error.WriteLine($message); exit 1 }
 $component = (Get-Content -Raw (Join-Path $PSScriptRoot 'components.json') | ConvertFrom-Json).$Tool
 $folder = [IO.Path]::Combine([Environment]::GetFolderPath('LocalApplicationData', 'DoNotVerify'),
     'ZallenexLocalData', $Tool)
@@ -19,7 +18,7 @@ if ($Action -eq 'Prepare')
             else { (Get-CimInstance Win32_ComputerSystem).TotalPhysicalMemory }
         if ($memory -lt $component.memoryMinimum)
         {
-            Fail ("Ovo računalo ima {0:N1} GB memorije, a model treba najmanje {1:N1} GB." -f
+            throw ("Ovo računalo ima {0:N1} GB memorije, a model treba najmanje {1:N1} GB." -f
                 ($memory / 1GB), ($component.memoryMinimum / 1GB))
         }
     }
@@ -80,5 +79,5 @@ while (-not $process.HasExited -and (Get-Date) -lt $deadline)
     catch { Start-Sleep -Milliseconds 500 }
     finally { $client.Close() }
 }
-if ($process.HasExited) { Fail "Alat se zatvorio prije nego što se javio na portu $($component.port)." }
-Fail "Alat se nije javio na portu $($component.port) unutar 60 sekundi."
+if ($process.HasExited) { throw "Alat se zatvorio prije nego što se javio na portu $($component.port)." }
+throw "Alat se nije javio na portu $($component.port) unutar 60 sekundi."
